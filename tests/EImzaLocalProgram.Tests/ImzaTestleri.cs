@@ -46,18 +46,12 @@ namespace EImzaLocalProgram.Tests
         [Fact]
         public void ProgramYanlisKartiVeBozukIstegiReddederVeHizmeteDevamEder()
         {
-            using (Process program = ProgramBaslat(null))
-            {
-                ImzaSonucModel sonuc = Gonder(JsonConvert.SerializeObject(new ImzaIstekModel { challenge = "merhaba", expectedTckn = "10000000146" }));
-                Assert.False(sonuc.success);
-                Assert.Contains("TCKN", sonuc.errorMessage);
-                Assert.Null(sonuc.signatureBase64);
-
-                sonuc = Gonder("istek degil");
-                Assert.False(sonuc.success);
-                Assert.NotNull(sonuc.errorMessage);
-                program.Kill();
-            }
+            ImzaSonucModel[] sonuclar = ProgramaGonder(null, JsonConvert.SerializeObject(new ImzaIstekModel { challenge = "merhaba", expectedTckn = "10000000146" }), "istek degil");
+            Assert.False(sonuclar[0].success);
+            Assert.Contains("TCKN", sonuclar[0].errorMessage);
+            Assert.Null(sonuclar[0].signatureBase64);
+            Assert.False(sonuclar[1].success);
+            Assert.NotNull(sonuclar[1].errorMessage);
         }
 
         [Fact]
@@ -66,13 +60,9 @@ namespace EImzaLocalProgram.Tests
             string klasor = Path.Combine(Path.GetTempPath(), "eimza-kartsiz-" + Guid.NewGuid());
             Directory.CreateDirectory(klasor);
             File.WriteAllText(klasor + "/softhsm2.conf", "directories.tokendir = " + klasor + "\n");
-            using (Process program = ProgramBaslat(klasor + "/softhsm2.conf"))
-            {
-                ImzaSonucModel sonuc = Gonder(JsonConvert.SerializeObject(new ImzaIstekModel { challenge = "merhaba", expectedTckn = Tckn }));
-                Assert.False(sonuc.success);
-                Assert.Equal("Kart bulunamadi.", sonuc.errorMessage);
-                program.Kill();
-            }
+            ImzaSonucModel sonuc = ProgramaGonder(klasor + "/softhsm2.conf", JsonConvert.SerializeObject(new ImzaIstekModel { challenge = "merhaba", expectedTckn = Tckn }))[0];
+            Assert.False(sonuc.success);
+            Assert.Equal("Kart bulunamadi.", sonuc.errorMessage);
         }
 
         [Fact]
@@ -193,9 +183,9 @@ namespace EImzaLocalProgram.Tests
         }
 
         /// <summary>
-        /// Starts the built program under Mono and waits for its address line.
+        /// Starts the built program under Mono, posts each body to it in turn and stops it.
         /// </summary>
-        private static Process ProgramBaslat(string softhsmAyari)
+        private static ImzaSonucModel[] ProgramaGonder(string softhsmAyari, params string[] govdeler)
         {
             ProcessStartInfo bilgi = new ProcessStartInfo("mono", "EImzaLocalProgram.exe")
             {
@@ -209,15 +199,17 @@ namespace EImzaLocalProgram.Tests
             }
 
             Process program = Process.Start(bilgi);
-            Assert.StartsWith("EImzaLocalProgram dinliyor", program.StandardOutput.ReadLine());
-            return program;
-        }
-
-        private static ImzaSonucModel Gonder(string govde)
-        {
-            using (WebClient istemci = new WebClient())
+            try
             {
-                return JsonConvert.DeserializeObject<ImzaSonucModel>(istemci.UploadString("http://localhost:8095/", govde));
+                Assert.StartsWith("EImzaLocalProgram dinliyor", program.StandardOutput.ReadLine());
+                using (WebClient istemci = new WebClient())
+                {
+                    return govdeler.Select(g => JsonConvert.DeserializeObject<ImzaSonucModel>(istemci.UploadString("http://localhost:8095/", g))).ToArray();
+                }
+            }
+            finally
+            {
+                program.Kill();
             }
         }
     }
