@@ -75,7 +75,7 @@ namespace EImzaLocalProgram.Tests
             form.Invoke((Action)(() => form.Controls.OfType<CheckBox>().Single().Checked = true));
             Assert.Equal('\0', pin.PasswordChar);
 
-            form.BeginInvoke((Action)(() => { pin.Text = "   "; Dugme(form, "Devam").PerformClick(); }));
+            PinGir("   ");
             Form uyari = FormBekle(f => f.Text == "E-imza PIN");
             uyari.BeginInvoke((Action)uyari.Close);
             Thread.Sleep(500);
